@@ -365,7 +365,7 @@ internal sealed class FicheSatdForm : Form
 
     private void LigneCourrier(Control parent, TypeCourrier type, string libelle, int y)
     {
-        bool recommande = type is TypeCourrier.LettreSimpleInformation or TypeCourrier.FinDeSaisie or TypeCourrier.Restitution;
+        bool recommande = type is TypeCourrier.TitreExecutoire or TypeCourrier.AvisDebiteur or TypeCourrier.SatdDetenteur;
 
         parent.Controls.Add(new Label
         {
@@ -516,7 +516,7 @@ internal sealed class FicheSatdForm : Form
     }
 
     private static bool NecessiteTiersDetenteur(TypeCourrier type) =>
-        type is TypeCourrier.SaisieAttribution or TypeCourrier.FinDeSaisie or TypeCourrier.Restitution;
+        type is TypeCourrier.AvisDebiteur or TypeCourrier.SatdDetenteur or TypeCourrier.Mainlevee;
 
     private void GenererCourrier(TypeCourrier type)
     {

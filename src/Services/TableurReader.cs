@@ -36,7 +36,7 @@ internal static class TableurReader
                 if (ligne is null) { lignes.Add(Array.Empty<string>()); continue; }
                 // LastCellNum is one past the last cell index, or negative for a row with no
                 // cells; clamping to 0 gives an empty array then.
-                var largeur = Math.Max(ligne.LastCellNum, 0);
+                var largeur = Math.Max((int)ligne.LastCellNum, 0);
                 var cellules = new string[largeur];
                 for (var j = 0; j < largeur; j++)
                     cellules[j] = CelluleEnTexte(ligne.GetCell(j));
