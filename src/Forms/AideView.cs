@@ -48,7 +48,7 @@ internal sealed class AideView : UserControl
         for (; i < indexPremiereSection; i++)
         {
             // Each block returns the y where the next one starts. Heights are only known once the
-            // AutoSize label has measured its text.
+            // label has been sized to its wrapped text.
             y = PlacerBloc(Contenu[i], y);
         }
 
@@ -167,11 +167,12 @@ internal sealed class AideView : UserControl
         {
             Font = police,
             ForeColor = couleur,
-            AutoSize = true,
-            MaximumSize = new Size(largeurMax, 0),
             Location = new Point(x, y),
             Text = texte
         };
+        // Sized to the text wrapped at largeurMax (0: one line), the same on Windows and under Mono,
+        // which caps an AutoSize label's width without wrapping it.
+        label.Size = label.GetPreferredSize(new Size(largeurMax, 0));
         Controls.Add(label);
         return label;
     }

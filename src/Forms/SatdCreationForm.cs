@@ -120,6 +120,8 @@ internal sealed class SatdCreationForm : Form
         Controls.Add(TitreSection("Débiteur — responsable retenu", 310));
         _panelResponsables.SetBounds(24, 332, 752, 56);
         _panelResponsables.BackColor = Color.White;
+        // Un responsable par ligne de 26 px : au-delà de deux, le panneau défile.
+        _panelResponsables.AutoScroll = true;
         Controls.Add(_panelResponsables);
 
         Champ("Date de naissance du débiteur", _debDateNaissance, 24, 362, 396);
@@ -546,7 +548,7 @@ internal sealed class SatdCreationForm : Form
             return;
         }
 
-        MessageBox.Show("SATD créée : " + satd.Reference, "BradeMex",
+        MessageBox.Show("SATD créée : " + satd.Reference, "Scolar SATD",
             MessageBoxButtons.OK, MessageBoxIcon.Information);
         DialogResult = DialogResult.OK;
         Close();
@@ -554,7 +556,7 @@ internal sealed class SatdCreationForm : Form
 
     private static void Avertir(string message)
     {
-        MessageBox.Show(message, "BradeMex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        MessageBox.Show(message, "Scolar SATD", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
 }
