@@ -79,7 +79,11 @@ public class SessionTests
         Assert.Null(UserService.Authentifier("admin", "ancien"));
 
         Assert.False(UserService.ReinitialiserMotDePasseAdmin("agent", "nouveau"));
-        Assert.NotNull(UserService.Authentifier("agent", "ancien"));
+        var agent = UserService.Authentifier("agent", "ancien");
+        Assert.NotNull(agent);
+
+        UserService.ChangerMotDePasse(agent!.Id, "change");
+        Assert.NotNull(UserService.Authentifier("agent", "change"));
     }
 
     [Fact]
