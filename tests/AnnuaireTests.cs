@@ -1,3 +1,4 @@
+using SuiviSATD.Data;
 using SuiviSATD.Forms;
 using SuiviSATD.Services;
 
@@ -19,6 +20,14 @@ public class AnnuaireTests
         Assert.Empty(AnnuaireService.ElevesSansResponsable());
         Assert.Equal(["DURAND Paul"], AnnuaireService.Responsables("E2").Select(t => t.NomComplet));
         Assert.Equal(["DURAND Anne", "DURAND Paul", "LEGRAND Marc"], AnnuaireService.Responsables("E1").Select(t => t.NomComplet));
+
+        using (var cn = Db.OpenAnnuaire())
+        using (var cmd = cn.CreateCommand())
+        {
+            cmd.CommandText = "UPDATE tiers SET nom = '', prenom = '' WHERE id_tiers = 'R3';";
+            cmd.ExecuteNonQuery();
+        }
+        Assert.Equal(["R3"], AnnuaireService.RechercherTiers("legrand").Select(t => t.IdTiers));
     }
 
     [Fact]

@@ -28,6 +28,9 @@ public class CourrierTests
         var apres = CourrierService.Lister(id);
         Assert.Equal(6, apres.Count);
         Assert.True(apres.Single(c => c.Type == TypeCourrier.Mainlevee).Id > avant.Max(c => c.Id));
+
+        var longue = SatdService.Get(Outils.NouvelleSatd("Lycée B", Enumerable.Range(1, 8).Select(i => ("L" + i, 10m)).ToArray()))!;
+        Assert.Equal(2, Outils.Pages(CourrierService.Generer(TypeCourrier.TitreExecutoire, longue)));
     }
 
     [Fact]

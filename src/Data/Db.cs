@@ -292,7 +292,7 @@ internal static class Db
 
     /// <summary>
     /// Upgrades one step at a time from the stored version. With version 1 and target 11, steps 2
-    /// through 11 each run in their own transaction, and user_version is set after each commit.
+    /// through 11 each run in their own transaction, which also sets user_version.
     /// </summary>
     private static void EnsureDatabase(string path, int targetVersion,
                                        string schemaSql, Action<SqliteConnection, SqliteTransaction, int>? migrer)
@@ -311,10 +311,10 @@ internal static class Db
                 cmd.Transaction = tx;
                 cmd.CommandText = schemaSql;
                 cmd.ExecuteNonQuery();
+                // Written in the same transaction, so the file is only marked as created once all
+                // tables exist, and tables never exist without their version.
+                SetUserVersion(cn, targetVersion, tx);
             });
-            // This is written after the commit, so the file is only marked as created once all
-            // tables exist.
-            SetUserVersion(connection, targetVersion);
             return;
         }
 
@@ -327,10 +327,13 @@ internal static class Db
             var versionCible = version + 1;
             // One transaction per step. If a step throws, its changes roll back, user_version
             // keeps the last completed step, and the exception propagates.
-            ExecuterDansTransaction(connection, (cn, tx) => migrer(cn, tx, versionCible));
-            // This is recorded outside the step's transaction, right after its commit. The next
-            // start resumes at the following step.
-            SetUserVersion(connection, versionCible);
+            ExecuterDansTransaction(connection, (cn, tx) =>
+            {
+                migrer(cn, tx, versionCible);
+                // Recorded inside the step's transaction, so a step and its version commit
+                // together. The next start resumes at the following step.
+                SetUserVersion(cn, versionCible, tx);
+            });
             version = versionCible;
         }
     }
@@ -534,9 +537,10 @@ internal static class Db
         return result == null ? 0 : Convert.ToInt32(result);
     }
 
-    private static void SetUserVersion(SqliteConnection connection, int version)
+    private static void SetUserVersion(SqliteConnection connection, int version, SqliteTransaction transaction)
     {
         using var cmd = connection.CreateCommand();
+        cmd.Transaction = transaction;
         cmd.CommandText = $"PRAGMA user_version = {version};";
         cmd.ExecuteNonQuery();
     }

@@ -110,7 +110,10 @@ internal sealed class ImportView : UserControl
                     intitules.GetValueOrDefault(r.NumeroOpale, "— non enregistré dans les Réglages"),
                     r.NbCreances, FormatDateHeure(r.DateImport));
         }
-        catch { }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Liste des établissements importés indisponible : " + ex.Message, "Scolar SATD", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
     }
 
     /// <summary>Affiche la date d'import formatée ; on retombe sur la valeur brute

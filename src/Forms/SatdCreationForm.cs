@@ -245,6 +245,7 @@ internal sealed class SatdCreationForm : Form
         MettreAJourTotal();
 
         // responsables légaux — le premier est coché par défaut
+        foreach (var ancien in _panelResponsables.Controls.Cast<Control>().ToList()) ancien.Dispose();
         _panelResponsables.Controls.Clear();
         var responsables = AnnuaireService.Responsables(_eleve.IdTiers);
         var top = 4;

@@ -198,7 +198,7 @@ internal static class AnnuaireService
         using var cmd = cn.CreateCommand();
         cmd.CommandText =
             $@"SELECT {ColonnesTiers} FROM tiers
-              WHERE nom LIKE $q OR prenom LIKE $q OR id_tiers LIKE $q
+              WHERE nom LIKE $q OR prenom LIKE $q OR id_tiers LIKE $q OR libelle LIKE $q
               ORDER BY nom, prenom LIMIT 200;";
         cmd.Parameters.AddWithValue("$q", Recherche.MotifLike(terme));
         using var r = cmd.ExecuteReader();

@@ -72,7 +72,7 @@ internal static class CourrierPdf
         doc.Info.Title = CourrierService.Libelle(type) + " — " + s.Reference;
 
         // AvisDebiteur and SatdDetenteur each add a second page for the legal annex. The other
-        // letters stay on a single page.
+        // letters stay on a single page, except a long TitreExecutoire (see there).
         switch (type)
         {
             case TypeCourrier.TitreExecutoire: TitreExecutoire(doc, s, creances); break;
@@ -89,7 +89,7 @@ internal static class CourrierPdf
     }
 
     // =====================================================================
-    // 1) TITRE EXÉCUTOIRE — page unique.
+    // 1) TITRE EXÉCUTOIRE — une page, deux quand le décompte descend jusqu'aux cartouches.
     // =====================================================================
     private static void TitreExecutoire(PdfDocument doc, Satd s, List<SatdCreance> creances)
     {
@@ -127,20 +127,22 @@ internal static class CourrierPdf
 
         // Cartouches pied de page : comptable en charge du recouvrement puis règlements.
         double yCartouche = 600;
-        // The footer boxes sit at fixed positions, not after the flowing text. The body above must
-        // end before y = 600 or it will overlap them.
-        Boite(g, Marge, yCartouche, 230, "Comptable en charge du recouvrement", LignesAc(s, true));
-        BoiteReglement(g, 284, yCartouche, 269, s, especes: true);
+        // The footer boxes sit at fixed positions, not after the flowing text. A body that ends
+        // below y = 600 would overlap them, so they go to a second page with the appeal notice.
+        using var gSuite = y + 26 > yCartouche ? Page(doc) : null;
+        var gPied = gSuite ?? g;
+        Boite(gPied, Marge, yCartouche, 230, "Comptable en charge du recouvrement", LignesAc(s, true));
+        BoiteReglement(gPied, 284, yCartouche, 269, s, especes: true);
 
         // Voies et délais de recours, en petits caractères en bas de page.
         var policePied = F(7);
         // The appeal notice is pinned at 756 in 7 pt with a 9 pt line step, so two short
         // paragraphs fit above the bottom margin.
         double yPied = 756;
-        yPied = Paragraphe(g, Marge, yPied, Largeur,
+        yPied = Paragraphe(gPied, Marge, yPied, Largeur,
             "Voies et délais de recours : Le recouvrement des titres exécutoires est poursuivi jusqu'à opposition devant la juridiction compétente (Art. R.421-68 du code de l'éducation).",
             policePied, 9);
-        Paragraphe(g, Marge, yPied, Largeur,
+        Paragraphe(gPied, Marge, yPied, Largeur,
             "Toute contestation sur le bien fondé d'une créance de nature administrative doit être portée, dans un délai de 2 mois suivant sa notification, devant la juridiction administrative compétente (Décret 65-29 du 11/01/1965).",
             policePied, 9);
     }
