@@ -127,8 +127,9 @@ internal static class CourrierPdf
 
         // Cartouches pied de page : comptable en charge du recouvrement puis règlements.
         double yCartouche = 600;
-        // The footer boxes sit at fixed positions, not after the flowing text. A body that ends
-        // below y = 600 would overlap them, so they go to a second page with the appeal notice.
+        // The footer boxes sit at fixed positions, not after the flowing text. A body whose last
+        // line (the function, ending about 26 pt under y) passes y = 600 would overlap them, so
+        // they go to a second page with the appeal notice.
         using var gSuite = y + 26 > yCartouche ? Page(doc) : null;
         var gPied = gSuite ?? g;
         Boite(gPied, Marge, yCartouche, 230, "Comptable en charge du recouvrement", LignesAc(s, true));
