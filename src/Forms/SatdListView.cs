@@ -167,7 +167,7 @@ internal sealed class SatdListView : UserControl
         {
             SatdService.Desarchiver(resume.Id);
         }
-        else if (resume.Statut != "Soldée")
+        else if (resume.Statut != SatdService.StatutSoldee)
         {
             Info("Seules les SATD soldées peuvent être archivées.\n\nLa SATD « " + resume.Reference +
                  " » a le statut « " + resume.Statut + " ».");

@@ -76,7 +76,7 @@ internal sealed class SetupForm : System.Windows.Forms.Form
         // until all three checks pass.
         try
         {
-            UserService.CreerUtilisateur(id, nom, _mdp.Text, "Administrateur");
+            UserService.CreerUtilisateur(id, nom, _mdp.Text, UserService.RoleAdmin);
         }
         catch (Exception ex) { Avertir("Création du compte impossible :\n" + ex.Message); return; }
 

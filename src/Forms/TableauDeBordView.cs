@@ -82,9 +82,9 @@ internal sealed class TableauDeBordView : UserControl
         // Stored preferences are clamped into the control's range before being assigned, because
         // setting NumericUpDown.Value outside Minimum..Maximum throws.
         _seuilNb.Value = Math.Max(0, Math.Min(_seuilNb.Maximum,
-            PreferencesService.GetInt("eleves_risque.seuil_nb", 0)));
+            PreferencesService.GetInt(PreferencesService.CleSeuilNbCreances, 0)));
         _seuilMontant.Value = Math.Max(0, Math.Min(_seuilMontant.Maximum,
-            PreferencesService.GetDecimal("eleves_risque.seuil_montant_eur", 0m)));
+            PreferencesService.GetDecimal(PreferencesService.CleSeuilMontantEuros, 0m)));
         entete.Controls.Add(new Label
         {
             Text = "Élèves à surveiller", Font = new Font("Segoe UI", 10.5f, FontStyle.Bold),
@@ -160,8 +160,8 @@ internal sealed class TableauDeBordView : UserControl
     private void AppliquerSeuils()
     {
         // The count threshold has DecimalPlaces 0, so the cast to int loses nothing.
-        PreferencesService.SetInt("eleves_risque.seuil_nb", (int)_seuilNb.Value);
-        PreferencesService.SetDecimal("eleves_risque.seuil_montant_eur", _seuilMontant.Value);
+        PreferencesService.SetInt(PreferencesService.CleSeuilNbCreances, (int)_seuilNb.Value);
+        PreferencesService.SetDecimal(PreferencesService.CleSeuilMontantEuros, _seuilMontant.Value);
         RechargerRisque();
     }
 
@@ -327,7 +327,7 @@ internal sealed class TableauDeBordView : UserControl
         // Efficiency leaves abandoned notices out of the base, so it is always at least the
         // recovery rate; e.g. 2 000 total with 400 abandoned and 750 recovered gives 750 / 1 600 ≈
         // 47 %.
-        decimal recouvrableBrut = tout.Where(x => x.Statut != "Abandonnée").Sum(x => x.MontantTotal);
+        decimal recouvrableBrut = tout.Where(x => x.Statut != SatdService.StatutAbandonnee).Sum(x => x.MontantTotal);
         int efficacite = recouvrableBrut > 0 ? (int)Math.Round(encaisse / recouvrableBrut * 100) : 0;
 
         _kSatd.Valeur = nbTotal.ToString();
@@ -361,10 +361,10 @@ internal sealed class TableauDeBordView : UserControl
 
         var couleurs = new Dictionary<string, Color>
         {
-            ["Dossier créé"] = Gris, ["Titre exécutoire envoyé"] = Color.FromArgb(90, 150, 210),
-            ["SATD émise"] = Ui.Accent, ["En cours de paiement"] = Ambre,
-            ["Soldée"] = Vert, ["Abandonnée"] = Color.FromArgb(168, 90, 90),
-            ["En attente d'éléments"] = Color.FromArgb(123, 80, 165)
+            [SatdService.StatutDossier] = Gris, [SatdService.StatutTitre] = Color.FromArgb(90, 150, 210),
+            [SatdService.StatutEmise] = Ui.Accent, [SatdService.StatutPaiement] = Ambre,
+            [SatdService.StatutSoldee] = Vert, [SatdService.StatutAbandonnee] = Color.FromArgb(168, 90, 90),
+            [SatdService.StatutAttente] = Color.FromArgb(123, 80, 165)
         };
         var segments = new List<SegmentAnneau>();
         // Segments follow the order of SatdService.TousStatuts, not dictionary order, and statuses

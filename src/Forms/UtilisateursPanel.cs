@@ -113,7 +113,7 @@ internal sealed class UtilisateursPanel : UserControl
         // example, with 2 active administrators one can be demoted, but with only 1 the change is
         // refused.
         bool avantAdmin = u.EstAdministrateur && u.Actif;
-        bool apresAdmin = dlg.ResultRole == "Administrateur" && dlg.ResultActif;
+        bool apresAdmin = dlg.ResultRole == SuiviSATD.Services.UserService.RoleAdmin && dlg.ResultActif;
         if (avantAdmin && !apresAdmin && SuiviSATD.Services.UserService.CompterAdministrateursActifs() <= 1)
         {
             Info("Impossible : il doit rester au moins un administrateur actif.");
@@ -182,7 +182,7 @@ internal sealed class UtilisateurEditForm : Form
 
     public string ResultNom { get; private set; } = "";
     public string ResultIdentifiant { get; private set; } = "";
-    public string ResultRole { get; private set; } = "Utilisateur";
+    public string ResultRole { get; private set; } = SuiviSATD.Services.UserService.RoleUtilisateur;
     public bool ResultActif { get; private set; } = true;
     public string ResultMotDePasse { get; private set; } = "";
 
@@ -203,7 +203,7 @@ internal sealed class UtilisateurEditForm : Form
         _mdp.UseSystemPasswordChar = true;
         _mdp2.UseSystemPasswordChar = true;
         _role.Font = new Font("Segoe UI", 9.5f);
-        _role.Items.AddRange(new object[] { "Utilisateur", "Administrateur" });
+        _role.Items.AddRange(new object[] { SuiviSATD.Services.UserService.RoleUtilisateur, SuiviSATD.Services.UserService.RoleAdmin });
 
         int y = 22;
         // Each field takes 54 pixels. Starting at 22, the three fields end at 184, where the
@@ -281,7 +281,7 @@ internal sealed class UtilisateurEditForm : Form
         }
         ResultNom = nom;
         ResultIdentifiant = id;
-        ResultRole = _role.SelectedItem?.ToString() ?? "Utilisateur";
+        ResultRole = _role.SelectedItem?.ToString() ?? SuiviSATD.Services.UserService.RoleUtilisateur;
         ResultActif = _actif.Checked;
         // In edit mode this stays empty when no change was asked for, and the caller skips the
         // password update.

@@ -68,7 +68,7 @@ internal static class RapportPdf
         // ---- Chiffres clés --------------------------------------------------------
         decimal total = satds.Sum(s => s.MontantTotal);
         decimal recouvre = satds.Sum(s => s.Encaisse);
-        decimal abandon = satds.Where(s => s.Statut == "Abandonnée").Sum(s => s.MontantTotal);
+        decimal abandon = satds.Where(s => s.Statut == SatdService.StatutAbandonnee).Sum(s => s.MontantTotal);
         // Rates are rounded to whole percent and fall back to 0 when the base is zero or negative,
         // so an empty list never divides by zero. Example: 1 250 recovered on 4 000 gives 31 %.
         int taux = total > 0 ? (int)Math.Round(recouvre / total * 100m) : 0;

@@ -13,7 +13,7 @@ internal sealed class Satd
     /// <summary>
     /// Default status given to a new notice.
     /// </summary>
-    public string Statut = "Dossier créé";
+    public string Statut = SatdService.StatutDossier;
 
     // Établissement (créancier)
     public string EtabNumeroOpale = "", EtabIntitule = "", EtabAdresse = "", EtabCodePostal = "",
