@@ -22,12 +22,12 @@ internal sealed class LoginForm : Form
         // En-tête compact de marque (pastille + nom + sous-titre)
         Controls.Add(new Label
         {
-            Text = "SATD", BackColor = Color.FromArgb(26, 95, 180), ForeColor = Color.White,
+            Text = "SATD", BackColor = Ui.Accent, ForeColor = Color.White,
             Font = new Font("Segoe UI", 8.5F, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter,
             Location = new Point(28, 26), Size = new Size(44, 44)
         });
         Controls.Add(new Label { Text = "Scolar SATD", Font = new Font("Segoe UI", 13.5F, FontStyle.Bold), Location = new Point(84, 28), AutoSize = true });
-        Controls.Add(new Label { Text = "Connexion", ForeColor = Color.FromArgb(110, 110, 110), Location = new Point(86, 54), AutoSize = true });
+        Controls.Add(new Label { Text = "Connexion", ForeColor = Ui.Muted, Location = new Point(86, 54), AutoSize = true });
 
         int y = 104;
         Controls.Add(new Label { Text = "Identifiant", Location = new Point(28, y), AutoSize = true, ForeColor = Color.FromArgb(90, 90, 90) });
@@ -44,7 +44,7 @@ internal sealed class LoginForm : Form
         Button boutonConnexion = new()
         {
             Text = "Se connecter", Location = new Point(28, y), Size = new Size(324, 36),
-            FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(26, 95, 180),
+            FlatStyle = FlatStyle.Flat, BackColor = Ui.Accent,
             ForeColor = Color.White, Font = new Font("Segoe UI", 9.5F)
         };
         boutonConnexion.FlatAppearance.BorderSize = 0;
@@ -56,7 +56,7 @@ internal sealed class LoginForm : Form
         {
             Text = "Mot de passe administrateur oublié ?", AutoSize = true,
             Location = new Point(28, y + 46),
-            LinkColor = Color.FromArgb(26, 95, 180), ActiveLinkColor = Color.FromArgb(22, 80, 150)
+            LinkColor = Ui.Accent, ActiveLinkColor = Ui.AccentHover
         };
         reinit.LinkClicked += (_, _) => ReinitialiserMotDePasse();
         Controls.Add(reinit);

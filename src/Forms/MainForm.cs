@@ -133,7 +133,7 @@ internal sealed class MainForm : Form
                 FlatStyle = FlatStyle.Flat,
                 TextAlign = ContentAlignment.MiddleLeft,
                 BackColor = SidebarBg,
-                ForeColor = Color.FromArgb(45, 48, 54),
+                ForeColor = Ui.Texte,
                 Font = new Font("Segoe UI", 9.5f),
                 Cursor = Cursors.Hand
             };
@@ -175,7 +175,7 @@ internal sealed class MainForm : Form
             Text = $"Scolar SATD  ·  version {AppSession.Version}",
             Dock = DockStyle.Left,
             AutoSize = true,
-            ForeColor = Color.FromArgb(110, 110, 110),
+            ForeColor = Ui.Muted,
             Padding = new Padding(14, 6, 0, 0)
         };
 
@@ -187,7 +187,7 @@ internal sealed class MainForm : Form
             Text = $"Connecté : {user}" + (isAdmin ? "  (administrateur)" : "  (utilisateur)"),
             Dock = DockStyle.Right,
             AutoSize = true,
-            ForeColor = Color.FromArgb(110, 110, 110),
+            ForeColor = Ui.Muted,
             Padding = new Padding(0, 6, 14, 0)
         };
 
@@ -199,8 +199,8 @@ internal sealed class MainForm : Form
             AutoSize = true,
             LinkArea = new LinkArea(9, 19),
             LinkColor = Accent,
-            ActiveLinkColor = Color.FromArgb(22, 80, 150),
-            ForeColor = Color.FromArgb(110, 110, 110),
+            ActiveLinkColor = Ui.AccentHover,
+            ForeColor = Ui.Muted,
             LinkBehavior = LinkBehavior.HoverUnderline
         };
         credit.LinkClicked += (_, _) => OuvrirLien("https://www.auteur.example");
@@ -230,7 +230,7 @@ internal sealed class MainForm : Form
             // Every button is repainted, so the previous selection is cleared along with the new
             // one being set.
             _navButtons[i].BackColor = active ? Color.FromArgb(227, 236, 247) : SidebarBg;
-            _navButtons[i].ForeColor = active ? Accent : Color.FromArgb(45, 48, 54);
+            _navButtons[i].ForeColor = active ? Accent : Ui.Texte;
             _navButtons[i].Font = new Font("Segoe UI", 9.5f, active ? FontStyle.Bold : FontStyle.Regular);
         }
         switch (index)

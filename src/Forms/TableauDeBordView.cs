@@ -351,7 +351,7 @@ internal sealed class TableauDeBordView : UserControl
         _barres.Definir(etablissements);
         // The section grows by 50 px per school on top of 74 px for title and padding; with no
         // school it still reserves one row, e.g. 3 schools give 74 + 3 × 50 = 224 px.
-        _sectionEtab.Height = 74 + Math.Max(1, etablissements.Count) * 50;
+        _sectionEtab.Height = 74 + Math.Max(1, etablissements.Count) * BarresEtablissements.HauteurLigne;
 
         _anneauRecouvrement.Definir(new List<SegmentAnneau>
         {

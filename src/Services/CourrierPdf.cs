@@ -95,7 +95,7 @@ internal static class CourrierPdf
     {
         using var g = Page(doc);
 
-        double yGauche = Boite(g, Marge, 42, 250, "Établissement de scolarité", LignesEtab(s));
+        double yGauche = Boite(g, Marge, Marge, 250, "Établissement de scolarité", LignesEtab(s));
         Centre(g, 308, X1 - 308, 52, "TITRE EXÉCUTOIRE", F(16, gras: true, souligne: true));
         Centre(g, 308, X1 - 308, 78, "Valant avis avant poursuites", F(11.5, gras: true, souligne: true));
         BlocDestinataire(g, 322, 120, s);
@@ -156,11 +156,11 @@ internal static class CourrierPdf
         using var g = Page(doc);
         // Two columns with the margins (2 × 42) and an 18 pt gap removed: (595.28 − 84 − 18) / 2 =
         // 246.64 pt each.
-        double largeurColonne = (PageL - 84 - 18) / 2;
+        double largeurColonne = (Largeur - 18) / 2;
 
         // The paired boxes start at the top margin. The returned bottom plus 10 pt gives the line
         // for the pupil's name.
-        double y = BoitesPaire(g, 42, Marge, largeurColonne, "Agence comptable", LignesAc(s, false),
+        double y = BoitesPaire(g, Marge, Marge, largeurColonne, "Agence comptable", LignesAc(s, false),
             Marge + largeurColonne + 18, largeurColonne, "Établissement ordonnateur", LignesEtabOrdonnateur(s)) + 10;
         y = Libelle(g, "Élève :", s.EleveNomComplet, y) + 14;
 
@@ -203,11 +203,11 @@ internal static class CourrierPdf
     {
         using var g = Page(doc);
 
-        double y = 42;
+        double y = Marge;
         y = Centre(g, Marge, Largeur, y, "Demande de renseignement en application de l'article L.1617-5", F(13, gras: true, souligne: true));
         y = Centre(g, Marge, Largeur, y, "du code général des collectivités territoriales", F(13, gras: true, souligne: true)) + 12;
 
-        double largeurColonne = (PageL - 84 - 18) / 2;
+        double largeurColonne = (Largeur - 18) / 2;
         y = BoitesPaire(g, y, Marge, largeurColonne, "Émetteur du titre de recettes", LignesEtabOrdonnateur(s),
             Marge + largeurColonne + 18, largeurColonne, "Comptable public en charge du recouvrement", LignesAc(s, true)) + 12;
 
@@ -267,7 +267,7 @@ internal static class CourrierPdf
     {
         using var g = Page(doc);
 
-        double yGauche = BoiteDouble(g, Marge, 42, 250, "Établissement de scolarité", LignesEtab(s),
+        double yGauche = BoiteDouble(g, Marge, Marge, 250, "Établissement de scolarité", LignesEtab(s),
             "Agence comptable", LignesAc(s, false));
 
         Centre(g, 308, X1 - 308, 50, "Avis de saisie administrative", F(13.5, gras: true, souligne: true));
@@ -309,7 +309,7 @@ internal static class CourrierPdf
     {
         using var g = Page(doc);
 
-        double yGauche = BoiteDouble(g, Marge, 42, 250, "Établissement de scolarité", LignesEtab(s),
+        double yGauche = BoiteDouble(g, Marge, Marge, 250, "Établissement de scolarité", LignesEtab(s),
             "Agence comptable chargée du recouvrement", LignesAc(s, false));
 
         Centre(g, 308, X1 - 308, 52, "Saisie administrative", F(14, gras: true, souligne: true));
@@ -370,7 +370,7 @@ internal static class CourrierPdf
     {
         using var g = Page(doc);
 
-        double yGauche = BoiteDouble(g, Marge, 42, 250, "Établissement de scolarité", LignesEtab(s),
+        double yGauche = BoiteDouble(g, Marge, Marge, 250, "Établissement de scolarité", LignesEtab(s),
             "Agence comptable", LignesAc(s, false));
 
         Centre(g, 308, X1 - 308, 54, "Mainlevée", F(15, gras: true, souligne: true));
@@ -416,7 +416,7 @@ internal static class CourrierPdf
         var policeTitre = F(8.5, gras: true);
         // The annex always starts on a fresh page, added after the letter. Every entry is written
         // onto this single page.
-        double y = 42;
+        double y = Marge;
         foreach (var e in Annexe)
         {
             if (e.Titre)

@@ -18,8 +18,8 @@ internal static class DossierPdf
     private const double PageL = 595.28;
     private const double PageH = 841.89;
     private const double Marge = 42;
-    private const double X0 = 42;                 // marge gauche
-    private const double X1 = PageL - 42;         // marge droite
+    private const double X0 = Marge;              // marge gauche
+    private const double X1 = PageL - Marge;      // marge droite
     /// <summary>
     /// 595.28 - 84 = 511.28 points of usable width; every table's column fractions add up to 1 of
     /// this.
@@ -28,7 +28,7 @@ internal static class DossierPdf
     /// <summary>
     /// Content stops 42 points above the bottom edge, matching the top margin.
     /// </summary>
-    private const double BasPage = PageH - 42;    // limite de contenu
+    private const double BasPage = PageH - Marge; // limite de contenu
     private static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
 
     // #1A5FB4 : accent bleu de la charte.

@@ -42,7 +42,7 @@ internal static class ListePdf
 
         // xDroite is PageL minus Marge (595.28 − 42 = 553.28), the right edge where the total
         // column ends.
-        const double xCode = Marge, xNom = 137, xNb = 432, xDroite = 553.28;
+        const double xCode = Marge, xNom = 137, xNb = 432, xDroite = PageL - Marge;
         y = Entete(g, y, xCode, xDroite, xNom, xNb, entete);
 
         foreach (var e in liste)

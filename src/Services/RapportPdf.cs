@@ -216,13 +216,13 @@ internal static class RapportPdf
         {
             // Breaks the page before a row would pass the 42 pt bottom margin, then repeats the
             // column headers on the new page.
-            if (e.Y + HLigne - 1 > PageH - 42) { e.NouvellePage(); EnteteTable(e, w, entetes, dr, taille); }
+            if (e.Y + HLigne - 1 > PageH - Marge) { e.NouvellePage(); EnteteTable(e, w, entetes, dr, taille); }
             LigneTable(e, w, dr, l, false, taille);
         }
         if (total != null)
         {
             // The total row gets the same check so it never sits alone without a header.
-            if (e.Y + HLigne - 1 > PageH - 42) { e.NouvellePage(); EnteteTable(e, w, entetes, dr, taille); }
+            if (e.Y + HLigne - 1 > PageH - Marge) { e.NouvellePage(); EnteteTable(e, w, entetes, dr, taille); }
             LigneTable(e, w, dr, total, true, taille);
         }
         e.Y += 4;
@@ -309,7 +309,7 @@ internal static class RapportPdf
         {
             // Same 42 pt bottom limit as the table checks in DessinerTable; both must change
             // together.
-            if (Y + hauteur > PageH - 42) NouvellePage();
+            if (Y + hauteur > PageH - Marge) NouvellePage();
         }
 
         public void Disposer() => G?.Dispose();
